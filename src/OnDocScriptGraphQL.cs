@@ -262,7 +262,7 @@ namespace OnDocScriptGraphQL
         {
             string url = endpoint.ToString();
             string qur = query;
-            var requestBody = new { Query = query };
+            var requestBody = new { query = query };
             string jsonContent = JsonConvert.SerializeObject(requestBody);
             using (HttpClient httpClient = new HttpClient())
             {
