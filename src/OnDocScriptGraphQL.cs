@@ -195,9 +195,6 @@ namespace OnDocScriptGraphQL
                     {
                         if (QL.name == TC[0].columnname)
                         {
-                            // Written before the row switch as well as after, so the stored row
-                            // would receive the new value; the second write fills the fresh row.
-                            dr[TC[0].columntitle] = QL.value.ToString();
                             if (lastrow > 0)
                             {
                                 dt.Rows.Add(dr);
