@@ -95,6 +95,11 @@ namespace OnDocScriptGraphQL
                 bool iStoredProcFormat=false;
                 string sStoredProc = "";
                 query = "";
+                // Each run starts from empty results, so nothing of an earlier run on this instance
+                // carries over.
+                QLRESULTS.Clear();
+                resultstring = "";
+                resultdatatable = new DataTable();
                 // Lines are split on the platform newline, so a script with bare line feeds stays
                 // one line and is appended to the query as a whole.
                 iquery = iquery.Replace("&OnDocGraphQL", "");
@@ -176,8 +181,6 @@ namespace OnDocScriptGraphQL
                 {
                     dt.Columns.Add(kk.columntitle);
                 }
-                // On a failed HTTP status the reply is a plain status text, not JSON, and parsing
-                // it throws here.
                 dynamic content = JObject.Parse(jsonString);
                 ParseJson(content);
                 string firstcol = sqr[0];
@@ -278,9 +281,9 @@ namespace OnDocScriptGraphQL
                 }
                 else
                 {
-                    // Non-success statuses return a German error text in place of JSON, which the
-                    // caller cannot tell apart from a reply until parsing.
-                    return ($"Fehler: {response.StatusCode}");
+                    // Non-success statuses raise an exception that names the status, as no JSON
+                    // reply came.
+                    throw new HttpRequestException($"Fehler: {response.StatusCode}", null, response.StatusCode);
                 }
             }
         }

@@ -16,9 +16,9 @@ namespace OnDocScriptGraphQL.Tests
         private static readonly string uri = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("GRAPHQL_PORT") ?? "4000") + "/graphql";
         private const string connectionstring = "Server=localhost;Database=ondoc;User ID=ondoc;Password=ondoc";
 
-        private static async Task<OnDocScriptGraphQL> RunScript(string query, string layout, string partnernr = "")
+        private static async Task<OnDocScriptGraphQL> RunScript(string query, string layout, string partnernr = "", OnDocScriptGraphQL ql = null)
         {
-            OnDocScriptGraphQL ql = new OnDocScriptGraphQL();
+            ql = ql ?? new OnDocScriptGraphQL();
             string script = "URI=" + uri + Environment.NewLine + "QUERY=" + query + Environment.NewLine + "QUERYResult=" + layout;
             await ql.rungraphql(script, partnernr, connectionstring);
             return ql;
@@ -57,6 +57,18 @@ namespace OnDocScriptGraphQL.Tests
         {
             OnDocScriptGraphQL ql = await RunScript("{ partners { nr name city } }", "StoredProc:partners_from_json");
             Assert.Equal(new[] { new[] { "1", "Anna", "Bern" }, new[] { "2", "Beat", "Chur" } }, Rows(ql.resultdatatable));
+        }
+
+        [Fact]
+        public async Task ASecondRunOnTheSameInstanceGivesOnlyItsOwnResult()
+        {
+            OnDocScriptGraphQL ql = await RunScript("{ partners { name city } }", "SingleString:name");
+            await RunScript("{ partners { nr name city } }", "StoredProc:partners_from_json", "", ql);
+            Assert.Equal("", ql.resultstring);
+            await RunScript("{ partners { name city } }", "name@Name,city@City", "", ql);
+            Assert.Equal(new[] { new[] { "Anna", "Bern" }, new[] { "Beat", "Chur" } }, Rows(ql.resultdatatable));
+            await RunScript("{ partner(nr: \"&&Partnernr&&\") { name } }", "SingleString:name", "9", ql);
+            Assert.Empty(ql.resultdatatable.Rows);
         }
 
         [Fact]
