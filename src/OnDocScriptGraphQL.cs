@@ -30,7 +30,7 @@ namespace OnDocScriptGraphQL
         }
         public ql qldata = new ql();
         private List<resultdata> QLRESULTS = new List<resultdata>();
-        private string qlqueryreslt = "";
+        private string qlqueryresult = "";
         public class resultdata
         {
             public string name { get; set; }
@@ -84,9 +84,9 @@ namespace OnDocScriptGraphQL
             }
             return ("");
         }
-        private string[] StringSplit(string StringToSplit, string Delimitator)
+        private string[] StringSplit(string StringToSplit, string Delimiter)
         {
-            string[] returnstring = StringToSplit.Split(new[] { Delimitator }, StringSplitOptions.None);
+            string[] returnstring = StringToSplit.Split(new[] { Delimiter }, StringSplitOptions.None);
             return (returnstring);
         }
         public async Task rungraphql(string iquery, string partnernr, string connectionstring)
@@ -103,27 +103,27 @@ namespace OnDocScriptGraphQL
                 // Lines are split on the platform newline, so a script with bare line feeds stays
                 // one line and is appended to the query as a whole.
                 iquery = iquery.Replace("&OnDocGraphQL", "");
-                string[] xx = StringSplit(iquery, Environment.NewLine);
-                foreach (string erg in xx)
+                string[] lines = StringSplit(iquery, Environment.NewLine);
+                foreach (string line in lines)
                 {
                     // Any line containing the marker is taken, and the marker is removed wherever
                     // it stands, not only at the start; a later URI line overwrites an earlier
                     // one.
-                    if (erg.Contains("URI="))
+                    if (line.Contains("URI="))
                     {
-                        uri = erg.Replace("URI=", "");
+                        uri = line.Replace("URI=", "");
                     }
                     else
                     {
-                        if (erg.Contains("QUERYResult="))
+                        if (line.Contains("QUERYResult="))
                         {
-                            queryresult = erg.Replace("QUERYResult=", "");
+                            queryresult = line.Replace("QUERYResult=", "");
                         }
                         else
                         {
                             // Query lines are joined with no separator, so each line must end
                             // where a space is not needed.
-                            query = query + erg;
+                            query = query + line;
                         }
                     }
                 }
@@ -149,73 +149,73 @@ namespace OnDocScriptGraphQL
                 string jsonString = qldata.jsonstring;
                 if (sStoredProc != "")
                 {
-                    DB saveconn = new DB(connectionstring);
-                    saveconn.clear_parameter();
-                    saveconn.add_parameter("@json", jsonString);
-                    saveconn.Get_Tabledata(sStoredProc, true, false, null);
+                    DB db = new DB(connectionstring);
+                    db.clear_parameter();
+                    db.add_parameter("@json", jsonString);
+                    db.Get_Tabledata(sStoredProc, true, false, null);
                     // Takes the first table the procedure returns; a procedure returning no result
                     // set leaves no table at index 0.
-                    resultdatatable = saveconn.dsdaten.Tables[0].Copy();
-                    saveconn = null;
+                    resultdatatable = db.dsdaten.Tables[0].Copy();
+                    db = null;
                     return;
                 }
                 // Layout example: "name@Name,city@City" gives columns titled Name and City, filled
                 // from properties "name" and "city". The first entry also marks the start of each
                 // row.
-                string[] sqr = queryresult.Split(',');
-                List<TableColumns> TC = new List<TableColumns>();
+                string[] layoutentries = queryresult.Split(',');
+                List<TableColumns> columns = new List<TableColumns>();
                 DataTable dt = new DataTable();
-                foreach (string ctr in sqr)
+                foreach (string entry in layoutentries)
                 {
-                    string[] tit = ctr.Split('@');
-                    if (tit.Length > 1)
+                    string[] parts = entry.Split('@');
+                    if (parts.Length > 1)
                     {
-                        TC.Add(new TableColumns(tit[0], tit[1]));
+                        columns.Add(new TableColumns(parts[0], parts[1]));
                     }
                     else
                     {
-                        TC.Add(new TableColumns(tit[0], tit[0]));
+                        columns.Add(new TableColumns(parts[0], parts[0]));
                     }
                 }
-                foreach (TableColumns kk in TC)
+                foreach (TableColumns column in columns)
                 {
-                    dt.Columns.Add(kk.columntitle);
+                    dt.Columns.Add(column.columntitle);
                 }
                 dynamic content = JObject.Parse(jsonString);
                 ParseJson(content);
-                string firstcol = sqr[0];
-                int lastrow = 0;
+                string firstcol = layoutentries[0];
+                int matches = 0;
                 DataRow dr = dt.NewRow();
                 resultstring = "";
                 // Rows are built from the flat list: each time the first column's name recurs
                 // after at least one match, the current row is stored and a new one begun. For the
                 // layout above, values name A, city X, name B, city Y give rows (A, X) and (B, Y).
-                foreach (resultdata QL in QLRESULTS)
+                foreach (resultdata result in QLRESULTS)
                 {
                     // Again a substring test against the whole layout text, so matches outside the
                     // listed columns pass here but fill no cell below.
-                    if (queryresult.Contains(QL.name))
+                    if (queryresult.Contains(result.name))
                     {
-                        if (QL.name == TC[0].columnname)
+                        if (result.name == columns[0].columnname)
                         {
-                            if (lastrow > 0)
+                            if (matches > 0)
                             {
                                 dt.Rows.Add(dr);
                                 dr = dt.NewRow();
                             }
-                            dr[TC[0].columntitle] = QL.value.ToString();
+                            dr[columns[0].columntitle] = result.value.ToString();
                         }
                         else
                         {
-                            foreach (TableColumns ttk in TC)
+                            foreach (TableColumns column in columns)
                             {
-                                if (ttk.columnname == QL.name)
+                                if (column.columnname == result.name)
                                 {
-                                    dr[ttk.columntitle] = QL.value;
+                                    dr[column.columntitle] = result.value;
                                 }
                             }
                         }
-                        lastrow++;
+                        matches++;
                     }
                 }
                 // The last row is added unconditionally, so an empty reply still yields one row
