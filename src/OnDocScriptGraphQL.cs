@@ -66,7 +66,7 @@ namespace OnDocScriptGraphQL
                     {
                        if (queryresult.Contains(child.Name))
                         {
-                            QLRESULTS.Add(new resultdata(child.Name.ToString(), child.Value.ToString()));
+                            QLRESULTS.Add(new resultdata(child.Name, child.Value.ToString()));
                         }
                         // Recursion continues even after a match, so a matched object's nested
                         // properties are recorded too, after the parent entry.
@@ -86,13 +86,11 @@ namespace OnDocScriptGraphQL
         }
         private string[] StringSplit(string StringToSplit, string Delimiter)
         {
-            string[] returnstring = StringToSplit.Split(new[] { Delimiter }, StringSplitOptions.None);
-            return (returnstring);
+            return StringToSplit.Split(new[] { Delimiter }, StringSplitOptions.None);
         }
         public async Task rungraphql(string iquery, string partnernr, string connectionstring)
         {
                 bool iSingleString = false;
-                bool iStoredProcFormat=false;
                 string sStoredProc = "";
                 query = "";
                 // Each run starts from empty results, so nothing of an earlier run on this instance
@@ -181,9 +179,8 @@ namespace OnDocScriptGraphQL
                 {
                     dt.Columns.Add(column.columntitle);
                 }
-                dynamic content = JObject.Parse(jsonString);
+                JObject content = JObject.Parse(jsonString);
                 ParseJson(content);
-                string firstcol = layoutentries[0];
                 int matches = 0;
                 DataRow dr = dt.NewRow();
                 resultstring = "";
@@ -203,7 +200,7 @@ namespace OnDocScriptGraphQL
                                 dt.Rows.Add(dr);
                                 dr = dt.NewRow();
                             }
-                            dr[columns[0].columntitle] = result.value.ToString();
+                            dr[columns[0].columntitle] = result.value;
                         }
                         else
                         {
@@ -222,7 +219,7 @@ namespace OnDocScriptGraphQL
                 // with all cells empty.
                 dt.Rows.Add(dr);
                 dt.AcceptChanges();
-                if (iSingleString == true)
+                if (iSingleString)
                 {
                     // Only the first cell of the first row is returned in single value mode.
                     resultstring = dt.Rows[0][0].ToString();
@@ -238,8 +235,7 @@ namespace OnDocScriptGraphQL
         /// </summary>
         public async Task run(string uri, string query)
         {
-            string result = await CallGraphQLAsync(new Uri(uri), HttpMethod.Post, query);
-            qldata.jsonstring = result;
+            qldata.jsonstring = await CallGraphQLAsync(new Uri(uri), HttpMethod.Post, query);
         }
         private async void Graph2()
         {
@@ -260,8 +256,6 @@ namespace OnDocScriptGraphQL
         }
         private async Task<string> CallGraphQLAsync(Uri endpoint, HttpMethod method, string query, object variables = default)
         {
-            string url = endpoint.ToString();
-            string qur = query;
             var requestBody = new { query = query };
             string jsonContent = JsonConvert.SerializeObject(requestBody);
             using (HttpClient httpClient = new HttpClient())
@@ -271,12 +265,11 @@ namespace OnDocScriptGraphQL
                 // The request is cancelled after 3000 milliseconds, which raises an exception from
                 // PostAsync rather than returning an error text.
                 cts.CancelAfter(3000);
-                HttpResponseMessage response = await httpClient.PostAsync(url, content, cts.Token);
+                HttpResponseMessage response = await httpClient.PostAsync(endpoint, content, cts.Token);
 
                 if (response.IsSuccessStatusCode)
                 {
-                    string result = await response.Content.ReadAsStringAsync();
-                    qldata.jsonstring = result;
+                    qldata.jsonstring = await response.Content.ReadAsStringAsync();
                     return (qldata.jsonstring);
                 }
                 else
@@ -315,9 +308,8 @@ namespace OnDocScriptGraphQL
             {
                 httpRequestMessage.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string test = ex.Message;
             }
             try
             {
@@ -340,9 +332,8 @@ namespace OnDocScriptGraphQL
 
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string test = ex.Message;
                 return ("");
             }
 
