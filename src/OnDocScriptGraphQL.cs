@@ -183,7 +183,6 @@ namespace OnDocScriptGraphQL
                 ParseJson(content);
                 int matches = 0;
                 DataRow dr = dt.NewRow();
-                resultstring = "";
                 // Rows are built from the flat list: each time the first column's name recurs
                 // after at least one match, the current row is stored and a new one begun. For the
                 // layout above, values name A, city X, name B, city Y give rows (A, X) and (B, Y).
